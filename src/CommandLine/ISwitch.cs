@@ -62,4 +62,11 @@ namespace Common.CommandLine
     /// </summary>
     void Validate(ISwitchValue pValue);
   }
+
+  /// <summary>
+  /// A switch whose values are of type T.
+  /// </summary>
+  public interface ISwitch<T> : ISwitch
+  {
+  }
 }

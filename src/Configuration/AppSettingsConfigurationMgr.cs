@@ -77,14 +77,14 @@ namespace Common.Configuration
     /// </summary>
     public void RefreshSection(string pSectionName)
     {
-      ConfigurationManager.RefreshSection(pSectionName);
+      System.Configuration.ConfigurationManager.RefreshSection(pSectionName);
     }
 
     #endregion
 
     protected string InternalGetString(string pItemName)
     {
-      return ConfigurationManager.AppSettings.Get(pItemName);
+      return System.Configuration.ConfigurationManager.AppSettings.Get(pItemName);
     }
 
     /// <summary>

@@ -36,7 +36,7 @@ namespace Common.Time
     /// Hidden from COM, which cannot pass a TimeSpan; COM clients use the overloads below.
     /// </summary>
     [ComVisibleAttribute(false)]
-    ITimeSpan Construct(TimeSpan pTimeSpan);
+    ITimeSpan Construct(System.TimeSpan pTimeSpan);
 
 
     ITimeSpan Construct(long ticks);

@@ -508,6 +508,16 @@ namespace Common.Transactions
 			return new MarshalledTransactionScope();
 		}
 
+		public IndependentApplicationTransaction CreateIndependentTransaction()
+		{
+			return new IndependentApplicationTransaction();
+		}
+
+		public DependentApplicationTransaction CreateDependentTransaction()
+		{
+			return new DependentApplicationTransaction();
+		}
+
 		public bool EnqueuePreCommitAction(object pKey, PerformPendingDel pDel)
 		{
 			return EnqueuePreCommitAction(pKey, null, pDel);

@@ -2,7 +2,7 @@ namespace Common.Utility
 {
   #region Parameterized Delegates
   /// <summary>
-  /// Delegates for one to five parameters, with and without a return value.
+  /// Delegates for one to six parameters, with and without a return value.
   /// </summary>
   public delegate void ParameterizedDelegate<P1>(P1 p1);
   public delegate void ParameterizedDelegate<P1,P2>(P1 p1, P2 p2);
@@ -14,6 +14,9 @@ namespace Common.Utility
   );
   public delegate void ParameterizedDelegate<P1, P2, P3, P4, P5>(
     P1 p1, P2 p2, P3 p3, P4 p4, P5 p5
+  );
+  public delegate void ParameterizedDelegate<P1, P2, P3, P4, P5, P6>(
+    P1 p1, P2 p2, P3 p3, P4 p4, P5 p5, P6 p6
   );
   #endregion
 

@@ -7,7 +7,6 @@ using System.Reflection;
 using System.Transactions;
 using Common;
 using Common.Attributes;
-using Common.Extensions;
 using Common.Logging;
 using Common.Threading;
 

@@ -1,4 +1,3 @@
-using Common.Patterns.Collections;
 
 namespace Common.Patterns.Describable
 {

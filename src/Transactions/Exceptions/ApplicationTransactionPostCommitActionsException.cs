@@ -1,0 +1,17 @@
+using System;
+using System.Collections.Generic;
+
+namespace Common.Transactions.Exceptions
+{
+    /// <summary>
+    /// Gathers the exceptions thrown by the post-commit actions of an application transaction.
+    /// </summary>
+    [Serializable]
+    public class ApplicationTransactionPostCommitActionsException : ApplicationTransactionCommitActionsException
+    {
+        public ApplicationTransactionPostCommitActionsException(IList<Exception> pExceptions)
+            : base(pExceptions)
+        {
+        }
+    }
+}
