@@ -74,6 +74,7 @@ namespace Common.Tests
         {
             string dir = "C:\\T" + Guid.NewGuid().ToString("N");
             AssertLocksPerKey(new FileLockDictionary(), dir + "\\Data\\a.txt", dir.ToLower() + "/data/A.TXT", dir + "\\Data\\b.txt");
+            Assert.Throws<KeyNotFoundException>(() => new FileLockDictionary().Unlock(dir + "\\Data\\a.txt"));
         }
 
         private static void AssertLocksPerKey<L>(ObjectLockDictionary<string, L> pLocks, string pHeld, string pSame, string pOther)

@@ -38,7 +38,10 @@ namespace Common.Utility
         /// </summary>
         protected override void CloseLockObject(Mutex pLockObj)
         {
-            pLockObj.Close();
+            if (pLockObj != null)
+            {
+                pLockObj.Close();
+            }
         }
 
         protected override void LockObject(Mutex pLockObj)
