@@ -10,6 +10,7 @@ namespace Common.ServiceProvider
 
         protected ServiceProviderRegistry()
         {
+            DynamicallyRegisterInstancesFromAttributes();
         }
 
 		public static ServiceProviderRegistry GetInstance()
