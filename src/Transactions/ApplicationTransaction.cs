@@ -109,9 +109,9 @@ namespace Common.Transactions
 
 			public Int32 NextSequence
 			{
-				// Increment-then-subtract returns the value before the increment, so sequences
-				// start at 0 and are unique across threads: 0, 1, 2 and so on.
-				get { return Interlocked.Increment(ref mTransactionSequence)-1; }
+				// The incremented value is returned, so sequences start at 1, are unique across
+				// threads, and CurrentSequence is the last one handed out.
+				get { return Interlocked.Increment(ref mTransactionSequence); }
 			}
 
 			internal Boolean IsMarshalledDependentTransaction
@@ -921,6 +921,7 @@ namespace Common.Transactions
 				{ 
 					// Propagate the supplied transaction context as thread local data.
 					pTx.OverrideThreadStatic();
+					lCol = GetCol();
 				}
 			}
 			if (Current != null)

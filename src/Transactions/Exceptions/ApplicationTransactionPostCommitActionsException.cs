@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 
 namespace Common.Transactions.Exceptions
 {
@@ -11,6 +12,11 @@ namespace Common.Transactions.Exceptions
     {
         public ApplicationTransactionPostCommitActionsException(IList<Exception> pExceptions)
             : base(pExceptions)
+        {
+        }
+
+        protected ApplicationTransactionPostCommitActionsException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
         {
         }
     }

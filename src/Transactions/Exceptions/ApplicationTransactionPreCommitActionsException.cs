@@ -1,5 +1,6 @@
 using System;
 using System.Collections.Generic;
+using System.Runtime.Serialization;
 
 namespace Common.Transactions.Exceptions
 {
@@ -16,6 +17,11 @@ namespace Common.Transactions.Exceptions
 
         public ApplicationTransactionPreCommitActionsException(String pMessage, IList<Exception> pExceptions)
             : base(pMessage, pExceptions)
+        {
+        }
+
+        protected ApplicationTransactionPreCommitActionsException(SerializationInfo info, StreamingContext context)
+            : base(info, context)
         {
         }
     }
