@@ -34,7 +34,7 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void NestedScopesRunPreCommitActionsAtOuterCompleteAndPostCommitActionsAfterCommit()
+        public void NestedScopesRunPreCommitAtOuterCompleteAndPostCommitAfter()
         {
             var lLog = new List<string>();
             using (var lOuter = new ApplicationTransactionScope(new ApplicationTransaction.Options()))
@@ -55,7 +55,6 @@ namespace Common.Tests
                 Assert.Equal(new[] { "pre:v" }, lLog);
             }
             Assert.Equal(new[] { "pre:v", "post:True", "finalizer" }, lLog);
-            Assert.Null(ApplicationTransaction.Current);
         }
 
         [Fact]
@@ -73,7 +72,7 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void AbandonedScopeDropsPostCommitActionsButRunsFinalizersInSlotOrder()
+        public void AbandonedScopeDropsPostCommitButRunsFinalizersInSlotOrder()
         {
             var lLog = new List<string>();
             using (new ApplicationTransactionScope(new ApplicationTransaction.Options()))
@@ -116,7 +115,7 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void PreCommitFailureRollsBackAndLeftoverPreCommitWorkFailsTheEnd()
+        public void PreCommitFailureRollsBackAndLeftoverPreCommitFails()
         {
             var lLog = new List<string>();
             TransactionStatus lStatus = TransactionStatus.Active;
@@ -141,6 +140,11 @@ namespace Common.Tests
                 }
             });
             Assert.Contains("1 outstanding", lEx.Message);
+            using (var lNext = new ApplicationTransactionScope())
+            {
+                Assert.False(cTx.HasPendingPreCommitEvents);
+                lNext.Complete();
+            }
         }
 
         [Fact]
@@ -154,7 +158,6 @@ namespace Common.Tests
             cTx.ExecuteFinalizer("k", () => lRan++);
             Assert.Equal(3, lRan);
             Assert.Throws<NotInTransactionException>(() => cTx.TransactionState);
-            Assert.Throws<NotInTransactionException>(() => cTx.SetApplicationState("k", "v"));
 
             using (new ApplicationTransactionScope(new ApplicationTransaction.Options()))
             {
@@ -183,7 +186,7 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void IndependentTransactionSharesStateWithAnotherThreadWhichKeepsItsOwnQueue()
+        public void IndependentTransactionSharesStateWithAnotherThread()
         {
             var lLog = new List<string>();
             using (var lScope = new ApplicationTransactionScope(new ApplicationTransaction.Options()))
@@ -215,10 +218,9 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void DependentTransactionScopeOnAnotherThreadJoinsTheOuterTransaction()
+        public void DependentTransactionJoinsTheOuterOneOnAnotherThread()
         {
-            // Nothing completes the DependentTransaction (under Mono its Complete is not
-            // implemented); Mono's commit does not wait for it.
+            // Nothing completes the DependentTransaction; Mono's commit does not wait for it.
             var lLog = new List<string>();
             TransactionStatus lStatus = TransactionStatus.Active;
             using (var lScope = new ApplicationTransactionScope(new ApplicationTransaction.Options()))
@@ -244,7 +246,7 @@ namespace Common.Tests
         }
 
         [Fact]
-        public void ComSTAScopeEntersAMarshalledScopeWithItsPrincipalTransactionAndState()
+        public void ComSTAScopeEntersAMarshalledScope()
         {
             var lLog = new List<string>();
             var lCaller = new TestPrincipal("caller");

@@ -64,7 +64,7 @@ namespace Common.IO
 			// COM callers may pass a null pointer for the byte count, so it is written only when
 			// one is supplied.
 			if (pcbRead != IntPtr.Zero)
-				Marshal.WriteInt64(pcbRead, count);
+				Marshal.WriteInt32(pcbRead, count);
 		}
 
 		void IStream.Revert()
@@ -109,7 +109,7 @@ namespace Common.IO
 			mStream.Write(pv, 0, cb);
 
 			if (pcbWritten != IntPtr.Zero)
-				Marshal.WriteInt64(pcbWritten, cb);
+				Marshal.WriteInt32(pcbWritten, cb);
 		}
 
 		#endregion

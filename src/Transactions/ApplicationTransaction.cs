@@ -889,6 +889,9 @@ namespace Common.Transactions
 			// next, so anything the post-commit actions enqueue lands in a fresh collection and
 			// not in the queue being drained.
 			ApplicationTransactionSnapshotCol lCol = GetCol();
+			// Clearing before running post-commit work means actions that open a new scope start
+			// from depth zero with a new transaction state instead of re-entering this one.
+			ClearCol();
 			// If we're completing a transaction but there are still outstanding pre-commit
 			// actions, there is a problem!
 			if ((lCol != null) && pIsCompleted && (lCol.mPreCommitPendingQueue.Count > 0))
@@ -896,9 +899,6 @@ namespace Common.Transactions
 						string.Format("Attempting to end transaction with {0} outstanding pre-commit actions", 
 														lCol.mPreCommitPendingQueue.Count), new List<Exception>()); }
 
-			// Clearing before running post-commit work means actions that open a new scope start
-			// from depth zero with a new transaction state instead of re-entering this one.
-			ClearCol();
 			if (pIsCompleted) { return CommitPostCommitPendingActions(lCol); }
 			return 0;
 		}
