@@ -109,9 +109,9 @@ namespace Common.Transactions
 
 			public Int32 NextSequence
 			{
-				// Increment-then-subtract returns the value before the increment, so sequences
-				// start at 0 and are unique across threads: 0, 1, 2 and so on.
-				get { return Interlocked.Increment(ref mTransactionSequence)-1; }
+				// The incremented value is returned, so sequences start at 1, are unique across
+				// threads, and CurrentSequence is the last one handed out.
+				get { return Interlocked.Increment(ref mTransactionSequence); }
 			}
 
 			internal Boolean IsMarshalledDependentTransaction
@@ -889,6 +889,9 @@ namespace Common.Transactions
 			// next, so anything the post-commit actions enqueue lands in a fresh collection and
 			// not in the queue being drained.
 			ApplicationTransactionSnapshotCol lCol = GetCol();
+			// Clearing before running post-commit work means actions that open a new scope start
+			// from depth zero with a new transaction state instead of re-entering this one.
+			ClearCol();
 			// If we're completing a transaction but there are still outstanding pre-commit
 			// actions, there is a problem!
 			if ((lCol != null) && pIsCompleted && (lCol.mPreCommitPendingQueue.Count > 0))
@@ -896,9 +899,6 @@ namespace Common.Transactions
 						string.Format("Attempting to end transaction with {0} outstanding pre-commit actions", 
 														lCol.mPreCommitPendingQueue.Count), new List<Exception>()); }
 
-			// Clearing before running post-commit work means actions that open a new scope start
-			// from depth zero with a new transaction state instead of re-entering this one.
-			ClearCol();
 			if (pIsCompleted) { return CommitPostCommitPendingActions(lCol); }
 			return 0;
 		}
@@ -921,6 +921,7 @@ namespace Common.Transactions
 				{ 
 					// Propagate the supplied transaction context as thread local data.
 					pTx.OverrideThreadStatic();
+					lCol = GetCol();
 				}
 			}
 			if (Current != null)
