@@ -173,9 +173,9 @@ namespace Common.Tests
             using (new ApplicationTransactionScope(new ApplicationTransaction.Options()))
             {
                 ITransactionState lState = cTx.TransactionState;
-                int lFirst = lState.NextSequence;
-                Assert.Equal(lFirst, lState.CurrentSequence);
-                Assert.Equal(lFirst + 1, lState.NextSequence);
+                Assert.Equal(0, lState.NextSequence);
+                Assert.Equal(1, lState.NextSequence);
+                Assert.Equal(2, lState.CurrentSequence);
 
                 var lUser = (IUserDefinedTransactionState)lState;
                 int lCalls = 0;

@@ -109,9 +109,9 @@ namespace Common.Transactions
 
 			public Int32 NextSequence
 			{
-				// The incremented value is returned, so sequences start at 1, are unique across
-				// threads, and CurrentSequence is the last one handed out.
-				get { return Interlocked.Increment(ref mTransactionSequence); }
+				// Increment-then-subtract returns the value before the increment, so sequences
+				// start at 0 and are unique across threads: 0, 1, 2 and so on.
+				get { return Interlocked.Increment(ref mTransactionSequence)-1; }
 			}
 
 			internal Boolean IsMarshalledDependentTransaction
