@@ -39,7 +39,7 @@ namespace Common.Threading
 	}
 
 	/// <summary>Manages a custom in-process thread pool</summary>
-	public class ThreadPoolMgr
+	public class ThreadPoolMgr : IThreadPool
 	{
 		/// <summary>Specifies the behaviour on how the ThreadPool is initially
 		/// filled with ThreadPoolThreads.</summary>
@@ -105,6 +105,9 @@ namespace Common.Threading
 			{
 				this.mMgr = pMgr;
                 mThread = new Thread(ThreadMain);
+				// Must run before the thread does any COM work, because the apartment state
+				// cannot change after that.
+				mThread.SetApartmentState(ApartmentState.MTA);
 
 				if (pMgr.mThreadGroupName != null && pMgr.mThreadGroupName.Length > 0)
 				{
@@ -184,9 +187,6 @@ namespace Common.Threading
 						cLog.Debug("ThreadMain() starting Thread Pool thread");
 					}
 
-					// Must run before the thread does any COM work, because the apartment state
-					// cannot change after that.
-					Thread.CurrentThread.SetApartmentState(ApartmentState.MTA);
 					bool lFirstTry = true;
 					bool lProcessingLoop;
 					WaitCallbackData lUserWorkItem;
@@ -612,6 +612,16 @@ namespace Common.Threading
 		public bool QueueUserWorkItem(WaitCallback pCallback)
 		{
 			return QueueUserWorkItem(pCallback, null, ThreadPriority.Normal, false);
+		}
+
+		/// <summary>The pool itself: its threads run under the pool's own principal, never the
+		/// caller's</summary>
+		public IThreadPool Unsecured
+		{
+			get
+			{
+				return this;
+			}
 		}
 
 		/// <summary>Queues a task for processing asynchronously on the thread pool</summary>
