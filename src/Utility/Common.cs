@@ -528,7 +528,8 @@ namespace Common.Serialization.Formatter
                                 // alternateKey keeps the name without its namespace, so a document
                                 // whose root has no namespace still finds the type.
                                 alternateKey = key;
-                                if (namespaceFromAttributes.Length > 0)
+                                // With XmlType present, the block below appends the namespace.
+                                if (typeAttrArray.Length == 0)
                                 {
                                     key = key + " " + namespaceFromAttributes;
                                 }
@@ -625,7 +626,9 @@ namespace Common.Serialization.Formatter
         public object Deserialize(System.IO.TextReader pReader)
         {
             EnsureConstructed();
-            throw new NotImplementedException();
+            System.Xml.XmlReader reader = new System.Xml.XmlTextReader(pReader) { XmlResolver = null };
+            System.Xml.Serialization.XmlSerializer ser = GetSuitableDeserializer(reader);
+            return ser.Deserialize(reader);
         }
 
         #endregion
