@@ -21,7 +21,7 @@ namespace Common.Tests
             public TestPrincipal(string pName) : base(new GenericIdentity(pName), null) { }
             public bool IsFullyAuthorized() { return true; }
             public IDisposable ConstructThreadGuard() { return new ThreadPrincipalGuard(this); }
-            public object Clone() { return new TestPrincipal(Identity.Name); }
+            public new object Clone() { return new TestPrincipal(Identity.Name); }
         }
 
         private static void RunOnThread(ThreadStart pWork)
