@@ -2,8 +2,10 @@
  * Stand-in for the service control calls of Windows' advapi32.dll that ComPlusInstaller imports
  * (built into libadvapi32.so; the calls that take strings carry the ANSI "A" names Mono looks up).
  * There is no service control manager: each call hands out a small non-zero handle or succeeds,
- * and each service configuration it is given is written to standard error.
+ * but for a second lock of the service database, and each service configuration it is given is
+ * written to standard error.
  */
+#include <errno.h>
 #include <stdio.h>
 #include <stdint.h>
 #include <stdlib.h>
@@ -11,9 +13,13 @@
 
 typedef struct { char *lpDescription; } SERVICE_DESCRIPTIONA;
 
+#define ERROR_SERVICE_DATABASE_LOCKED 1055
+
 /* Service name of each handle, by handle value; handles run from 1 to 255. */
 static char *names[256];
 static int next_handle;
+/* Whether the service database is locked: it has one lock at a time. */
+static int locked;
 
 static void *new_handle(const char *name)
 {
@@ -35,11 +41,19 @@ void *OpenSCManagerA(const char *machine, const char *database, int access)
 
 void *LockServiceDatabase(void *manager)
 {
+	if (locked)
+	{
+		/* Mono reads errno as the last error of an import that sets it. */
+		errno = ERROR_SERVICE_DATABASE_LOCKED;
+		return NULL;
+	}
+	locked = 1;
 	return new_handle(NULL);
 }
 
 int UnlockServiceDatabase(void *lock)
 {
+	locked = 0;
 	return 1;
 }
 

@@ -1,6 +1,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Runtime.InteropServices;
 using System.ServiceProcess;
 using COMAdmin;
 using Common.ComPlusUtil;
@@ -111,6 +112,32 @@ namespace Common.Tests
 			// The service exists: deleting it succeeds once.
 			new COMAdminCatalogClass().DeleteServiceForApplication(lclId);
 			Assert.ThrowsAny<Exception>(() => new COMAdminCatalogClass().DeleteServiceForApplication(lclId));
+		}
+
+		[DllImport("advapi32.dll")]
+		private static extern IntPtr OpenSCManager(string pMachineName, string pDatabaseName, int pDesiredAccess);
+
+		[DllImport("advapi32.dll")]
+		private static extern IntPtr LockServiceDatabase(IntPtr pManager);
+
+		[DllImport("advapi32.dll")]
+		private static extern bool UnlockServiceDatabase(IntPtr pLock);
+
+		[Fact]
+		public void InstallAsServiceFailsWhileTheServiceDatabaseIsLocked()
+		{
+			IntPtr lLock = LockServiceDatabase(OpenSCManager(null, null, 983103));
+			try
+			{
+				// A COMException on Windows; Mono's GetHRForLastWin32Error throws NotImplementedException.
+				Assert.ThrowsAny<Exception>(() => ComPlusInstaller.InstallAsService(AddApplication(),
+					"Svc" + Guid.NewGuid().ToString("N"), "Display", "Description", null, ServiceAccount.LocalService,
+					null, null, false, null, null, null));
+			}
+			finally
+			{
+				UnlockServiceDatabase(lLock);
+			}
 		}
 
 		[Fact]

@@ -43,13 +43,13 @@ namespace Common.ComPlusUtil
 		#endregion
 			
 		#region DLL Imports
-		[DllImport("advapi32.dll",EntryPoint="OpenSCManager")] 
+		[DllImport("advapi32.dll",EntryPoint="OpenSCManager", SetLastError=true)] 
 		private static extern IntPtr OpenSCManager(string lpMachineName,string lpDatabaseName, int dwDesiredAccess);
 			
 		[DllImport("advapi32.dll",EntryPoint="OpenService")] 
 		private static extern IntPtr OpenService(IntPtr hSCManager, string lpServiceName, int dwDesiredAccess);
 
-		[DllImport("advapi32.dll",EntryPoint="ChangeServiceConfig")] 
+		[DllImport("advapi32.dll",EntryPoint="ChangeServiceConfig", SetLastError=true)] 
 		 private static extern bool ChangeServiceConfig(
 			 IntPtr hService, 
 			 uint dwServiceType, 
@@ -64,7 +64,7 @@ namespace Common.ComPlusUtil
 			 string lpDisplayName
 			 );
 			
-		[DllImport("advapi32.dll",EntryPoint="LockServiceDatabase")] 
+		[DllImport("advapi32.dll",EntryPoint="LockServiceDatabase", SetLastError=true)] 
 		private	static	extern	IntPtr	LockServiceDatabase(IntPtr hSCManager);
 						
 		[DllImport("advapi32.dll",EntryPoint="CloseServiceHandle")] 
@@ -73,7 +73,7 @@ namespace Common.ComPlusUtil
 		[DllImport("advapi32.dll",EntryPoint="UnlockServiceDatabase")] 
 		private static extern	bool	UnlockServiceDatabase(IntPtr	hSCManager);
 
-		[DllImport("advapi32.dll", EntryPoint="ChangeServiceConfig2")]  
+		[DllImport("advapi32.dll", EntryPoint="ChangeServiceConfig2", SetLastError=true)]  
 		public static extern bool ChangeServiceDescription(IntPtr hService, int dwInfoLevel, [MarshalAs(UnmanagedType.Struct)] ref SERVICE_DESCRIPTION lpInfo);
 
 		[DllImport("kernel32.dll",EntryPoint="GetLastError")] 
@@ -389,17 +389,21 @@ namespace Common.ComPlusUtil
 				hSCMan = OpenSCManager(null,null, SC_MANAGER_ALL_ACCESS);
 					
 				//	let everyone know that we can't be updated whilew  working
-				if(hSCMan.ToInt32() <= 0)
+				if(hSCMan == IntPtr.Zero)
 				{
-					return;
+					throw new System.Runtime.InteropServices.COMException(
+						"Error calling OpenSCManager()",
+						System.Runtime.InteropServices.Marshal.GetHRForLastWin32Error());
 				}
 
 				// The service database stays locked until the finally block unlocks it, whether
 				// the method succeeds or fails.
 				hLock = LockServiceDatabase(hSCMan);
-				if(hLock.ToInt32() <= 0)
+				if(hLock == IntPtr.Zero)
 				{
-					return;
+					throw new System.Runtime.InteropServices.COMException(
+						"Error calling LockServiceDatabase()",
+						System.Runtime.InteropServices.Marshal.GetHRForLastWin32Error());
 				}
 			
 				// Only SERVICE_CHANGE_CONFIG access is requested, which is all the two

@@ -1,8 +1,9 @@
 /*
  * Turns paths that start with a dot into absolute ones by replacing that dot with a given folder,
  * or with the folder of the running program's entry assembly, and returns every other path
- * unchanged. Only the first character is tested, so "relative/to/blah.bin" has no dot and comes
- * back as given. With a base of "C:\prog", ".\blah.bin" becomes "C:\prog\blah.bin".
+ * unchanged. Only a leading dot makes a path relative, so "relative/to/blah.bin" has none and comes
+ * back as given. With a base of "C:\prog", ".\blah.bin" becomes "C:\prog\blah.bin"; a dot that
+ * starts a name, as in "..\blah.bin" or ".blah", is kept: "C:\prog\..\blah.bin".
  */
 using System;
 
@@ -40,6 +41,10 @@ namespace Common.IO
 
             if (pPathToExpand[0].Equals('.'))
             {
+                if (pPathToExpand.Length > 1 && pPathToExpand[1] != '\\' && pPathToExpand[1] != '/')
+                {
+                    return System.IO.Path.Combine(pAbsolutePathToInsertForDot, pPathToExpand);
+                }
                 String lReturn = pAbsolutePathToInsertForDot;
                 // Only the leading dot is removed and the separator after it is kept, so the base
                 // folder should have no trailing separator; "C:\prog\" would give
