@@ -89,7 +89,11 @@ namespace Common
 		public bool Equals(T x, T y)
 		{
 			// Every member is compared through reflection on each call. Two instances are equal
-			// when no public property or field differs.
+			// when no public property or field differs; null equals only null.
+			if (x == null || y == null)
+			{
+				return x == null && y == null;
+			}
 			return Utils.GetUpdatedValues(x, y).Count() == 0;
 		}
 

@@ -113,6 +113,10 @@ namespace Common.Tests
             Assert.Throws<FormatException>(() => new SwitchInt("i", SwitchUsage.Optional, 0, "", null).Parse("ten"));
             var ambiguous = Assert.Throws<ApplicationException>(() => ModeSwitch().Parse("S"));
             Assert.Equal("Ambigious Symbol:S for Switch:mode, Matching Symbols: Slow,safe", ambiguous.Message);
+            // A full symbol name is not ambiguous with a longer symbol that starts with it.
+            var nested = new SwitchEnum<Mode>("mode", SwitchUsage.Optional, Mode.Slow, "", null,
+                new[] { new EnumSymbol<Mode>("Faster", Mode.Slow, ""), new EnumSymbol<Mode>(Mode.Fast) });
+            Assert.Equal(Mode.Fast, ((ISwitchValue<Mode>)nested.Parse("fast")).Value);
             var unknown = Assert.Throws<ApplicationException>(() => ModeSwitch().Parse("x"));
             Assert.Equal("Unknown Symbol:x for Switch:mode", unknown.Message);
             Assert.Throws<ArgumentException>(() =>

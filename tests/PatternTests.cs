@@ -24,7 +24,8 @@ namespace Common.Tests
     public abstract class ReflectedGeneric<T> { }
     public class ReflectedClosed : ReflectedGeneric<int> { }
     public interface IReflected<T> { }
-    public class ReflectedImplementation : IReflected<string> { }
+    // Implements the generic interface twice, which a scan by interface name finds ambiguous.
+    public class ReflectedImplementation : IReflected<string>, IReflected<int> { }
 
     public class AttributeHelperTests
     {

@@ -88,6 +88,8 @@ namespace Common.Tests
         {
             Compared[] lItems = { new Compared { Name = "a", Note = "n" }, new Compared { Name = "a", Note = "n" }, new Compared { Name = "b" } };
             Assert.Equal(new[] { "a", "b" }, lItems.Distinct(new MembersComparer<Compared>()).Select(x => x.Name));
+            Assert.False(lItems.Contains(null, new MembersComparer<Compared>()));
+            Assert.True(new[] { lItems[0], null }.Contains(null, new MembersComparer<Compared>()));
         }
     }
 

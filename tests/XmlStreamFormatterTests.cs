@@ -80,6 +80,19 @@ namespace Common.Tests
         }
 
         [Fact]
+        public void FormattersWithOtherOverridesWriteTheirOwnRoot()
+        {
+            foreach (string root in new[] { "first", "second" })
+            {
+                XmlAttributeOverrides overrides = new XmlAttributeOverrides();
+                overrides.Add(typeof(XmlPlain), new XmlAttributes { XmlRoot = new XmlRootAttribute(root) });
+                StringWriter writer = new StringWriter();
+                new XmlStreamFormatter(new Type[0], null, overrides).Serialize(writer, new XmlPlain());
+                Assert.Contains("<" + root, writer.ToString());
+            }
+        }
+
+        [Fact]
         public void RefusesUnregisteredRootElement()
         {
             XmlStreamFormatter formatter = new XmlStreamFormatter(new[] { typeof(XmlOrder) });

@@ -137,7 +137,8 @@ namespace Common.CommandLine
                         throw new ApplicationException(
                             string.Format("Unknown Switch:{0}", switchName));
                     }
-                    if (aliasMatches.Count > 1)
+                    // A name and an alias of the same switch that both match are not ambiguous.
+                    if (aliasMatches.Exists(pItem => mSwitchMap[pItem] != mSwitchMap[aliasMatches[0]]))
                     {
                         throw new ApplicationException(
                             string.Format("Ambigious Switch:{0}, Matching Aliases: {1}",

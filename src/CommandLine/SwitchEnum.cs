@@ -31,6 +31,11 @@ namespace Common.CommandLine
 			List<EnumSymbol<T>> matchingSymbols = new List<EnumSymbol<T>>();
 			foreach (EnumSymbol<T> symbol in mSymbols)
 			{
+				// The full name of a symbol picks it even when other symbols start with it.
+				if (string.Equals(symbol.Symbol, value, StringComparison.InvariantCultureIgnoreCase))
+				{
+					return new SwitchValue<T>(this, symbol.Value);
+				}
 				// Matching is a case-insensitive prefix test, so "fa" picks "Fast" as long as no
 				// other symbol also starts with "fa".
 				if (symbol.Symbol.StartsWith(value, true, CultureInfo.InvariantCulture))

@@ -67,9 +67,9 @@ namespace Common.Reflection
                             // interface or of one of its base classes.
                             if (pAncestor.IsInterface)
                             {
-                                // GetInterface matches by name, so the generic definition is
-                                // checked as well to confirm it is the ancestor's.
-                                var inter = type.GetInterface(pAncestor.Name);
+                                // The first implemented interface of the ancestor's generic
+                                // definition; a class may implement it with several type arguments.
+                                var inter = Array.Find(type.GetInterfaces(), pItem => pItem.IsGenericType && pItem.GetGenericTypeDefinition() == pAncestor);
                                 // make sure it's an assignable type
                                 if (inter != null && pAncestor.IsAssignableFrom(inter.GetGenericTypeDefinition()))
                                 {

@@ -180,6 +180,11 @@ namespace Common.Serialization.Formatter
         private Dictionary<string, TypeInfo> mTypeMap;
         private System.Xml.Serialization.XmlAttributeOverrides mAttributeOverrides;
         private System.Xml.Serialization.XmlSerializerNamespaces mNamespaces;
+        /// <summary>
+        /// Serializer cache of this formatter: the static one without attribute overrides, else
+        /// the one of its overrides object, since a serializer is built with them.
+        /// </summary>
+        private Dictionary<System.Type, Dictionary<System.Type[], System.Xml.Serialization.XmlSerializer>> mSerializerMap;
         private class TypeInfo
         {
             public System.Type mType;
@@ -221,6 +226,7 @@ namespace Common.Serialization.Formatter
             mContainedTypes = pContainedTypes;
             mAttributeOverrides = pAttributeOverrides;
             mNamespaces = pNamespaces;
+            mSerializerMap = (pAttributeOverrides == null) ? sSerializerMap : sOverridesSerializerMaps.GetOrCreateValue(pAttributeOverrides);
         }
 
         public System.Type[] TargetTypes
@@ -350,25 +356,25 @@ namespace Common.Serialization.Formatter
                 }
             }
 
-            // The static map is shared by every formatter instance. A missing entry is added under
-            // the write guard and then checked again, because another thread may have added it
-            // first.
+            // The map is shared by every formatter instance with the same overrides. A missing entry
+            // is added under the write guard and then checked again, because another thread may
+            // have added it first.
             using (new Threading.ReaderWriterLockGuard(sSerializerMapLock, Threading.ReaderWriterLockGuard.LockType.ForReading))
             {
-                if (!sSerializerMap.ContainsKey(t))
+                if (!mSerializerMap.ContainsKey(t))
                 {
                     using (new Threading.ReaderWriterLockGuard(sSerializerMapLock, Threading.ReaderWriterLockGuard.LockType.ForWriting))
                     {
-                        if (!sSerializerMap.ContainsKey(t))
+                        if (!mSerializerMap.ContainsKey(t))
                         {
-                            sSerializerMap[t] = new Dictionary<System.Type[], System.Xml.Serialization.XmlSerializer>();
+                            mSerializerMap[t] = new Dictionary<System.Type[], System.Xml.Serialization.XmlSerializer>();
                         }
                     }
                 }
 
                 // Each inner map lists the serializers built for that runtime type, one for each
                 // distinct set of extra types.
-                Dictionary<System.Type[], System.Xml.Serialization.XmlSerializer> contentItemMap = sSerializerMap[t];
+                Dictionary<System.Type[], System.Xml.Serialization.XmlSerializer> contentItemMap = mSerializerMap[t];
                 System.Type[] typesToBindTo = lTypes.ToArray();
                 // Matches on set contents rather than array reference. For example, mTypes {A} and
                 // mContainedTypes {B} give [A,B], which reuses a serializer cached under [B,A].
@@ -382,8 +388,8 @@ namespace Common.Serialization.Formatter
                         kvp = contentItemMap.FirstOrDefault(k => IsSame(k.Key, typesToBindTo));
                         if (kvp.Key == null)
                         {
-                            // The attribute overrides are used when building the serializer, but
-                            // they are not part of the cache key.
+                            // The attribute overrides are used when building the serializer, and
+                            // they pick the map it is cached in.
                             ser = new System.Xml.Serialization.XmlSerializer(t, mAttributeOverrides, typesToBindTo, null, null);
                             contentItemMap[typesToBindTo] = ser;
                         }
@@ -589,10 +595,12 @@ namespace Common.Serialization.Formatter
         }
 
         /// <summary>
-        /// Static lock and cache, shared by every XmlStreamFormatter and every subclass instance.
+        /// Static lock and caches, shared by every XmlStreamFormatter and every subclass instance;
+        /// formatters with attribute overrides share the cache of their overrides object.
         /// </summary>
         private static System.Threading.ReaderWriterLock sSerializerMapLock = new System.Threading.ReaderWriterLock();
         private static Dictionary<System.Type, Dictionary<System.Type[], System.Xml.Serialization.XmlSerializer>> sSerializerMap = new Dictionary<System.Type, Dictionary<System.Type[], System.Xml.Serialization.XmlSerializer>>();
+        private static System.Runtime.CompilerServices.ConditionalWeakTable<System.Xml.Serialization.XmlAttributeOverrides, Dictionary<System.Type, Dictionary<System.Type[], System.Xml.Serialization.XmlSerializer>>> sOverridesSerializerMaps = new System.Runtime.CompilerServices.ConditionalWeakTable<System.Xml.Serialization.XmlAttributeOverrides, Dictionary<System.Type, Dictionary<System.Type[], System.Xml.Serialization.XmlSerializer>>>();
 
         #region IStreamFormatter Members
 
@@ -619,8 +627,8 @@ namespace Common.Serialization.Formatter
         {
             EnsureConstructed();
             System.Xml.Serialization.XmlSerializer ser = GetSuitableDeserializer(pReader);
-            // The serializer comes straight from GetSuitableDeserializer and is used as it is.
-            return ser.Deserialize(pReader);
+            // Like Read, gives null when the reader holds no start element.
+            return (ser == null) ? null : ser.Deserialize(pReader);
         }
 
         public object Deserialize(System.IO.TextReader pReader)
@@ -628,7 +636,7 @@ namespace Common.Serialization.Formatter
             EnsureConstructed();
             System.Xml.XmlReader reader = new System.Xml.XmlTextReader(pReader) { XmlResolver = null };
             System.Xml.Serialization.XmlSerializer ser = GetSuitableDeserializer(reader);
-            return ser.Deserialize(reader);
+            return (ser == null) ? null : ser.Deserialize(reader);
         }
 
         #endregion

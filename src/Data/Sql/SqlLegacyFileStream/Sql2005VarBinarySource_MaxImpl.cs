@@ -43,9 +43,18 @@ namespace Common.Data.Sql.SqlLegacyFileStream
       )
     {
       mConnectionDetails = pConnectionDetails;
-      // The connection is opened in CommonConstruct and is closed only by Close.
+      // The connection is opened in CommonConstruct and is closed by Close, or here when
+      // CommonConstruct fails, as the caller then has no object to close.
       mConnection = new SqlConnection(pConnectionDetails.ConnectionString);
-      CommonConstruct();
+      try
+      {
+        CommonConstruct();
+      }
+      catch
+      {
+        mConnection.Close();
+        throw;
+      }
 
     }
 
@@ -71,8 +80,8 @@ namespace Common.Data.Sql.SqlLegacyFileStream
 
     /// <summary>
     /// Order matters: the columns are checked before any insert, the row is created before it can
-    /// be cleared, and a NULL or zero-length value is set to a non-empty value so that .write has a
-    /// value to update.
+    /// be cleared, and a NULL value is set to the empty, non-NULL 0x so that .write has a value to
+    /// update.
     /// </summary>
     private void CommonConstruct()
     {
@@ -202,7 +211,7 @@ namespace Common.Data.Sql.SqlLegacyFileStream
       using (var cmd = new SqlCommand(commandText, mConnection))
       {
         cmd.Parameters.AddWithValue("@p_Key", Key);
-        cmd.Parameters.AddWithValue("@p_Data", new byte[1]);
+        cmd.Parameters.AddWithValue("@p_Data", new byte[0]);
         cmd.ExecuteNonQuery();
       }
     }
