@@ -175,8 +175,8 @@ namespace Common.Tests
                     Assert.True(ExecutionContext.IsFlowSuppressed());
                 }
                 Assert.Same(before, Thread.CurrentPrincipal);
-                // Flow is given back only in the default AppDomain (xunit runs tests in another).
-                Assert.Equal(!AppDomain.CurrentDomain.IsDefaultAppDomain(), ExecutionContext.IsFlowSuppressed());
+                // Flow is given back in any AppDomain (xunit runs tests in one that is not the default).
+                Assert.False(ExecutionContext.IsFlowSuppressed());
             });
         }
 

@@ -191,6 +191,36 @@ namespace Common.Tests
         }
 
         [Fact]
+        public void DispatcherClearedDuringACallbackStartsNoRunBesideIt()
+        {
+            ThreadPoolMgr lPool = StartPool(2, 2);
+            ManualResetEvent lStarted = new ManualResetEvent(false);
+            ManualResetEvent lGate = new ManualResetEvent(false);
+            ManualResetEvent lSecond = new ManualResetEvent(false);
+            try
+            {
+                QueuedAsyncWorkDispatcher<string> lDispatcher = new QueuedAsyncWorkDispatcher<string>(o =>
+                {
+                    if (o == "b") { lSecond.Set(); return; }
+                    lStarted.Set();
+                    lGate.WaitOne(cTimeout);
+                }, lPool);
+                lDispatcher.QueueWork("a");
+                Assert.True(lStarted.WaitOne(cTimeout));
+                lDispatcher.Clear();
+                lDispatcher.QueueWork("b");
+                Assert.False(lSecond.WaitOne(500));
+                lGate.Set();
+                Assert.True(lSecond.WaitOne(cTimeout));
+            }
+            finally
+            {
+                lGate.Set();
+                lPool.Shutdown();
+            }
+        }
+
+        [Fact]
         public void SingleDepthDispatcherKeepsOneWaitingItem()
         {
             // "c" and "d" arrive while "b" waits and are dropped; "e" comes after "b" has run.

@@ -212,9 +212,23 @@ namespace Common.Tests
                 });
                 Assert.Equal("x", cTx.GetApplicationState<string>("w"));
                 Assert.False(cTx.HasPendingPostCommitEvents);
+                // A scope without a physical one of its own prepares through the outer scope of
+                // the independent transaction.
+                var lUnphysical = cTx.CreateIndependentTransaction();
+                RunOnThread(() =>
+                {
+                    using (var lPhysical = new TransactionScope())
+                    using (var lWorker = new ApplicationTransactionScope(lUnphysical, null))
+                    {
+                        cTx.EnqueuePreCommitAction(null, s => lLog.Add("worker pre"));
+                        cTx.PrepareCommit();
+                        lWorker.Complete();
+                        lPhysical.Complete();
+                    }
+                });
                 lScope.Complete();
             }
-            Assert.Equal(new[] { "v", "nested ended", "worker post" }, lLog);
+            Assert.Equal(new[] { "v", "nested ended", "worker post", "worker pre" }, lLog);
         }
 
         [Fact]
@@ -276,6 +290,29 @@ namespace Common.Tests
                 lScope.Complete();
             }
             Assert.Equal(new[] { "caller v", "pre marshalled True", "worker post", "caller post as caller" }, lLog);
+        }
+
+        [Fact]
+        public void ComSTAScopeExitsEveryScopeWhenThePhysicalOneFailsToDispose()
+        {
+            using (new ApplicationTransactionScope(new ApplicationTransaction.Options()))
+            {
+                IMarshalledTransactionScope lMarshalled;
+                using (new ThreadPrincipalGuard(new TestPrincipal("caller"), false))
+                {
+                    lMarshalled = cTx.CreateMarshalledTransactionScope();
+                }
+                RunOnThread(() =>
+                {
+                    IComSTATransactionScope lCom = new ComSTATransactionScope();
+                    IPrincipal lBefore = Thread.CurrentPrincipal;
+                    lCom.Enter(lMarshalled);
+                    // A scope left open inside makes disposing the marshalled one throw.
+                    new TransactionScope(TransactionScopeOption.RequiresNew);
+                    Assert.Throws<InvalidOperationException>(() => lCom.Exit());
+                    Assert.Same(lBefore, Thread.CurrentPrincipal);
+                });
+            }
         }
     }
 }

@@ -196,13 +196,28 @@ namespace Common.ServiceProvider
 
         /// <summary>
         /// Each read creates a new guard, which must be disposed through using so that the
-        /// decrement runs.
+        /// decrement runs. Locking that was switched on after the caller checked the flag but
+        /// before the increment is seen here, and the access then takes the lock instead.
         /// </summary>
         private IDisposable MapAccessGuard
         {
             get
             {
-                return new Common.Utility.OperationScopeGuard(() => System.Threading.Interlocked.Increment(ref mIsInMapAccess), () => System.Threading.Interlocked.Decrement(ref mIsInMapAccess));
+                bool lLocked = false;
+                return new Common.Utility.OperationScopeGuard(() =>
+                {
+                    System.Threading.Interlocked.Increment(ref mIsInMapAccess);
+                    if (0 != mIsLockingRequired)
+                    {
+                        System.Threading.Interlocked.Decrement(ref mIsInMapAccess);
+                        System.Threading.Monitor.Enter(mProviderMapLock);
+                        lLocked = true;
+                    }
+                }, () =>
+                {
+                    if (lLocked) { System.Threading.Monitor.Exit(mProviderMapLock); }
+                    else { System.Threading.Interlocked.Decrement(ref mIsInMapAccess); }
+                });
             }
         }
 

@@ -23,10 +23,9 @@ namespace Common.Threading
         /// </summary>
         public void ApplicationShuttingDown()
         {
-            // The event is set before the flag, so for a moment a woken waiter can see
-            // IsShuttingDown still false.
-            mShutdownEvent.Set();
+            // The flag is set before the event, so a woken waiter already sees IsShuttingDown.
             Interlocked.Exchange(ref mIsShuttingDown, 1);
+            mShutdownEvent.Set();
         }
 
         public bool IsShuttingDown

@@ -181,7 +181,13 @@ namespace Common.Threading
                 lock (mWorkQueue)
                 {
                     // One object per run; any remaining objects are handled by the runs that the
-                    // finally block schedules.
+                    // finally block schedules. Clear may have emptied the queue since this run was
+                    // scheduled.
+                    if (mWorkQueue.Count == 0)
+                    {
+                        mWorkPending = false;
+                        return;
+                    }
                     workObj = mWorkQueue.Dequeue();
                 }
 
@@ -232,15 +238,14 @@ namespace Common.Threading
 
         #region Clear()
         /// <summary>
-        /// Drops every waiting object and resets the pending flag under the same lock; a callback
-        /// that is already running still finishes.
+        /// Drops every waiting object; a callback that is already running still finishes, and the
+        /// pending flag stays set until the scheduled or running run finds the queue empty.
         /// </summary>
         public void Clear()
         {
             lock (mWorkQueue)
             {
                 mWorkQueue.Clear();
-                mWorkPending = false;
             }
         }
         #endregion

@@ -473,28 +473,32 @@ namespace Common.Threading
 		{
 			int lThreadsStarted = 0;
 
-			// active thread count starts at 0, mActiveThreadCount will be the index of 
-			// the next instantiated thread
-			if (mActiveThreadCount < GetMaxThreads())
+			// Producers that grow the pool at once take turns, so each starts the next thread.
+			lock (mThreadCol)
 			{
-				// A pool that is shutting down never starts new threads.
-				if (mExitEvent.WaitOne(0, false))
+				// active thread count starts at 0, mActiveThreadCount will be the index of 
+				// the next instantiated thread
+				if (mActiveThreadCount < GetMaxThreads())
 				{
-					return 0;
-				}
-
-				while (pGrowthIncrement-- > 0)
-				{
-					((ThreadPoolThread) mThreadCol[mActiveThreadCount]).Start();
-
-					Interlocked.Increment(ref mActiveThreadCount);
-
-					lThreadsStarted++;
-
-					// Stops at the end of the list even if pGrowthIncrement is not used up.
-					if (mActiveThreadCount >= mThreadCol.Count)
+					// A pool that is shutting down never starts new threads.
+					if (mExitEvent.WaitOne(0, false))
 					{
-						break;
+						return 0;
+					}
+
+					while (pGrowthIncrement-- > 0)
+					{
+						((ThreadPoolThread) mThreadCol[mActiveThreadCount]).Start();
+
+						Interlocked.Increment(ref mActiveThreadCount);
+
+						lThreadsStarted++;
+
+						// Stops at the end of the list even if pGrowthIncrement is not used up.
+						if (mActiveThreadCount >= mThreadCol.Count)
+						{
+							break;
+						}
 					}
 				}
 			}

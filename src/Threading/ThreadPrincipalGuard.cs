@@ -55,9 +55,8 @@ namespace Common.Threading
                     if (ExecutionContext.IsFlowSuppressed() == false)
                     {
                         mFlowControl = ExecutionContext.SuppressFlow();
-                        // Undo is marked as required only in the default AppDomain; in any other
-                        // domain the suppression stays in effect after Dispose.
-                        mFlowRestoreRequired = AppDomain.CurrentDomain.IsDefaultAppDomain();
+                        // Dispose undoes the suppression in every AppDomain.
+                        mFlowRestoreRequired = true;
                     }
                 }
 

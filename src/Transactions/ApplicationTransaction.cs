@@ -915,7 +915,6 @@ namespace Common.Transactions
 			// one Guid, one sequence counter and one set of queues.
 			if (lCol.mScopeDepth == 0)
 			{ 
-				lCol.mOuterTxScope = pScope;
 				if (pTx == null) { lCol.mTxState = new TransactionStateImpl(Guid.NewGuid()); }
 				else 
 				{ 
@@ -923,6 +922,7 @@ namespace Common.Transactions
 					pTx.OverrideThreadStatic();
 					lCol = GetCol();
 				}
+				lCol.mOuterTxScope = pScope;
 			}
 			if (Current != null)
 			{

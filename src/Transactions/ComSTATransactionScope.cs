@@ -129,19 +129,32 @@ namespace Common.Transactions
         /// </summary>
         public void Exit()
         {
-            if (mTxScope != null)
+            // A scope whose disposal throws, as an aborted transaction's does, still lets the
+            // scopes after it exit.
+            try
             {
-                // Each field is set to null after disposal, so a second Exit does nothing.
-                mTxScope.Dispose(); mTxScope = null;
+                if (mTxScope != null)
+                {
+                    // Each field is set to null after disposal, so a second Exit does nothing.
+                    mTxScope.Dispose(); mTxScope = null;
+                }
             }
-            if (mAppTxScope != null)
+            finally
             {
-                mAppTxScope.Dispose(); mAppTxScope = null;
-            }
-
-            if (mPrincipalGuard != null)
-            {
-                mPrincipalGuard.Dispose(); mPrincipalGuard = null;
+                try
+                {
+                    if (mAppTxScope != null)
+                    {
+                        mAppTxScope.Dispose(); mAppTxScope = null;
+                    }
+                }
+                finally
+                {
+                    if (mPrincipalGuard != null)
+                    {
+                        mPrincipalGuard.Dispose(); mPrincipalGuard = null;
+                    }
+                }
             }
         }
         #endregion IComProxyTransactionScope methods
