@@ -160,7 +160,8 @@ namespace Common.Data.Sql.SqlLegacyFileStream
     }
 
     /// <summary>
-    /// True only when a row with Key exists; any error also gives false.
+    /// True only when a row with Key exists; an error is passed on, so it is never taken for a
+    /// missing row.
     /// </summary>
     private bool GivenSourceFieldExists()
     {
@@ -177,9 +178,10 @@ namespace Common.Data.Sql.SqlLegacyFileStream
             result = dr.HasRows;
           }
         }
-        catch (Exception)
+        catch (Exception exc)
         {
-          result = false;         
+          cLog.Error("Error occured in GivenSourceFieldExists()", exc);
+          throw;
         }
       }
 
