@@ -72,9 +72,7 @@ namespace Common.Attributes
             var attrs = pProp.GetCustomAttributes(typeof(ATTR_TYPE), false);
 
             // Single throws when the attribute is missing or appears more than once.
-            var attrType = attrs.Single() as ATTR_TYPE;
-           
-            return attrType;
+            return attrs.Single() as ATTR_TYPE;
         }
 
         public static bool TryGetAttribute(

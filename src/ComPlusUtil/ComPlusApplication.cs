@@ -114,8 +114,7 @@ namespace Common.ComPlusUtil
 
 				if	(lclTempGuid.Equals(lclAppGuid))
 				{
-					ComPlusApplication lclCplusObj = new ComPlusApplication(lclCatAppObj, lclCatAppCol);
-					return	lclCplusObj;
+					return	new ComPlusApplication(lclCatAppObj, lclCatAppCol);
 				}
 
 			}

@@ -285,15 +285,14 @@ namespace Common.ServiceProvider
             // T must declare a parameterless instance constructor; GetConstructor returns null
             // when there is none.
             ConstructorInfo constructor = typeof(T).GetConstructor(BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null, new Type[0], null);
-            T retVal = constructor.Invoke(null) as T;
-            return retVal;
+            return constructor.Invoke(null) as T;
         }
 
         /// Registers singleton and other instances that specify the ConstructOnLoadAttribute.
         protected void DynamicallyRegisterInstancesFromAttributes()
         {
             // Subscribing before the scan means an assembly that loads while the scan is running
-            // is still processed. Nothing in the shown code removes the handler.
+            // is still processed. Nothing removes the handler.
             AppDomain.CurrentDomain.AssemblyLoad += delegate(object sender, AssemblyLoadEventArgs args)
             {
                 DynamicallyRegisterInstancesFromAttributesLoadEvent(args.LoadedAssembly);
@@ -381,8 +380,7 @@ namespace Common.ServiceProvider
                         ATTR_TYPE serviceProviderAttribute = GetServiceProviderAttribute(constructOnLoadAttr, type);
                         if (null != serviceProviderAttribute)
                         {
-                            ATTR_TYPE serProvAttr = serviceProviderAttribute;
-                            KEY attrInstanceKey = GetAttributeInstanceKey(serProvAttr);
+                            KEY attrInstanceKey = GetAttributeInstanceKey(serviceProviderAttribute);
                             RegisterProvider<object>(attrInstanceKey, retVal);
                             if (cLog.IsDebugEnabled)
                             {

@@ -549,7 +549,7 @@ namespace Common.Threading
 
 			if (cLog.IsDebugEnabled)
 			{
-				cLog.Debug((object) "Shutting down");
+				cLog.Debug("Shutting down");
 			}
 
 			mExitEvent.Set();
@@ -606,7 +606,7 @@ namespace Common.Threading
 
 			if (cLog.IsDebugEnabled)
 			{
-				cLog.Debug((object) "Shutdown successful");
+				cLog.Debug("Shutdown successful");
 			}
 		}
 
@@ -667,7 +667,7 @@ namespace Common.Threading
 		{
 			if (cLog.IsDebugEnabled)
 			{
-				cLog.Debug((object) "QueueUserWorkItemImpl() queueing a task");
+				cLog.Debug("QueueUserWorkItemImpl() queueing a task");
 			}
 			int lBacklogTotal;
 
@@ -700,7 +700,7 @@ namespace Common.Threading
 		{
 			if (cLog.IsDebugEnabled)
 			{
-				cLog.Debug((object) "QueueUserWorkItemImplWithGrowth() queueing a task");
+				cLog.Debug("QueueUserWorkItemImplWithGrowth() queueing a task");
 			}
 			int lBacklogTotal;
 

@@ -43,9 +43,7 @@ namespace Common.Threading
                 // Captured before the swap so Dispose can restore it, even when it is null.
                 mPrevPrincipal = Thread.CurrentPrincipal;
 
-                // The cast requires the context object to also implement IPrincipal; otherwise
-                // InvalidCastException is thrown here.
-                Thread.CurrentPrincipal = (IPrincipal)pPrincipal;
+                Thread.CurrentPrincipal = pPrincipal;
 
                 //flow surpress parameter may be false, so function acts like context guard
                 if (pSuppressFlow)
