@@ -65,8 +65,7 @@ namespace Common.CommandLine
         public ISwitchValue<T> Register<T>(ISwitch<T> pSwitch)
         {
             RegisterSwitch(pSwitch);
-            ISwitchValue<T> retVal = new SwitchValueProxy<T>(this, pSwitch);
-            return retVal;
+            return new SwitchValueProxy<T>(this, pSwitch);
         }
 
         private void MapAlias(ISwitch pSwitch, string pAlias)
@@ -182,13 +181,13 @@ namespace Common.CommandLine
             }
 
             // Call Validate
-            ISwitchValue value2 = null;
+            ISwitchValue storedValue = null;
             // Runs after every value exists, so validation of one switch always sees the full set
             // of parsed values.
             foreach (var switchObj in mSwitchList)
             {
-                value2 = mSwitchValues[switchObj.Name];
-                switchObj.Validate(value2);
+                storedValue = mSwitchValues[switchObj.Name];
+                switchObj.Validate(storedValue);
             }
         }
 

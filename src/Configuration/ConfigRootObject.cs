@@ -140,10 +140,10 @@ namespace Common.Configuration
 		/// </summary>
 		public static T reload()
 		{
-			string clKey = ConfigRootObject<T>.getConfigKey_static();
+			string lclKey = ConfigRootObject<T>.getConfigKey_static();
 			// After the configuration system's cache is cleared, load builds a fresh object, which
 			// then differs from the cached instance, so OnLoaded runs.
-			ConfigurationManager.getInstance().clearSingletonSectionCache(clKey);
+			ConfigurationManager.getInstance().clearSingletonSectionCache(lclKey);
 
 			return ConfigRootObject<T>.load();
 		}

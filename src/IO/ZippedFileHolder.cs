@@ -39,12 +39,12 @@ namespace Common.IO
 		/// <summary>
 		/// Add a processed file to our holder.
 		/// </summary>
-		/// <param name="lFileLocation">The path.</param>
-		public void AddProccesedFileToList(string lFileLocation)
+		/// <param name="pFileLocation">The path.</param>
+		public void AddProccesedFileToList(string pFileLocation)
 		{
 			// Paths are stored in the order added; duplicates and nulls are accepted without
 			// checks.
-			compressedFiles.Add(lFileLocation);
+			compressedFiles.Add(pFileLocation);
 		}
 
 		/// <summary>

@@ -42,7 +42,7 @@ namespace Common.Threading
         /// </summary>
         private bool mIsSingleDepth;
 
-        private bool mdisposed = false;
+        private bool mDisposed = false;
 
         #region QueuedAsyncWorkDispatcher()
         public QueuedAsyncWorkDispatcher(WaitCallback pCallback, IThreadPool pThreadPoolToUse)
@@ -265,9 +265,9 @@ namespace Common.Threading
         {
             if (disposing)
             {
-                if (!mdisposed)
+                if (!mDisposed)
                 {
-                    mdisposed = true;
+                    mDisposed = true;
 
                     // Dispose managed resources
                     mCallback = null;

@@ -407,7 +407,7 @@ namespace Common.Transactions
 		public delegate void PerformPendingDel(SnapshotState pState);
 		public delegate void FinalizerDel();
 
-		private static ApplicationTransaction sSnapshot = new ApplicationTransaction();
+		private static ApplicationTransaction sInstance = new ApplicationTransaction();
 
 		private ApplicationTransaction()
 		{ 
@@ -415,7 +415,7 @@ namespace Common.Transactions
 
 		static public ApplicationTransaction GetInstance()
 		{
-			return sSnapshot;
+			return sInstance;
 		}
 
 		/// <summary>
@@ -727,8 +727,8 @@ namespace Common.Transactions
 			List<Exception> lExceptionCol = null;
 			int lActionsCommitted = 0;
 
-			// Actions may enqueue more post-commit work on the same queue; the loop keeps draining
-			// until it is empty, so work added during the drain also runs in this pass.
+			// Post-commit work that an action enqueues goes to the thread's fresh collection, since
+			// EndTransaction cleared the thread slot first, so this loop drains only what was queued.
 			while (pCol.mPostCommitPendingQueue.Count > 0)
 			{
 				PendingDelegateInfo lDel = pCol.mPostCommitPendingQueue.Dequeue();
@@ -864,15 +864,15 @@ namespace Common.Transactions
 
 		internal void OverrideThreadStaticSnapshot(object pTxSnapshot)
 		{
-			ApplicationTransactionSnapshotCol pTargetTxCol = pTxSnapshot as ApplicationTransactionSnapshotCol;
-			if (pTargetTxCol != null)
+			ApplicationTransactionSnapshotCol aTargetTxCol = pTxSnapshot as ApplicationTransactionSnapshotCol;
+			if (aTargetTxCol != null)
 			{
 				ApplicationTransactionSnapshotCol aCurrentTxCol = GetCol();
 				if (aCurrentTxCol != null)
 				{
 					// Only the user-state dictionary is adopted; queues, finalizers and
 					// transaction state stay with the current thread.
-					aCurrentTxCol.mUserStateDict = pTargetTxCol.mUserStateDict;
+					aCurrentTxCol.mUserStateDict = aTargetTxCol.mUserStateDict;
 				}
 			}
 		}

@@ -87,7 +87,7 @@ namespace Common.Transactions
             //before any action that is registered post this invocation, but before
             //anything registered prior to this invocation, which is to ensure that
             //if the client hasn't committed the scope, rolls it back too.
-            ApplicationTransaction.GetInstance().EnqueuePreCommitAction(null, delegate(ApplicationTransaction.SnapshotState param0)
+            ApplicationTransaction.GetInstance().EnqueuePreCommitAction(null, delegate(ApplicationTransaction.SnapshotState pState)
             {
                 // The action runs at pre-commit, so an uncompleted scope marks the transaction as
                 // a marshalled dependent and rolls it back.

@@ -418,7 +418,7 @@ namespace Common.Serialization.Formatter
 
         private System.Xml.Serialization.XmlSerializer GetSuitableDeserializer(System.Xml.XmlReader pReader)
         {
-            System.Xml.Serialization.XmlSerializer mDeserializer = null;
+            System.Xml.Serialization.XmlSerializer deserializer = null;
 
             // IsStartElement skips the XML declaration, whitespace and comments, leaving the
             // reader on the root element. If no start element follows, there is nothing to match.
@@ -428,13 +428,13 @@ namespace Common.Serialization.Formatter
             }
 
             string elementName = pReader.LocalName;
-            string elementULI = pReader.NamespaceURI;
-            if ((elementULI != null) && (elementULI.Length > 0))
+            string elementURI = pReader.NamespaceURI;
+            if ((elementURI != null) && (elementURI.Length > 0))
             {
                 // Builds the same key form as EnsureConstructed. For example, <order
                 // xmlns="urn:a"> gives "order urn:a", while a root with no namespace gives just
                 // "order".
-                elementName = elementName + " " + elementULI;
+                elementName = elementName + " " + elementURI;
             }
 
             using (Threading.ReaderWriterLockGuard readLock = new Threading.ReaderWriterLockGuard(mDeSerializerMapLock, Threading.ReaderWriterLockGuard.LockType.ForReading))
@@ -473,19 +473,19 @@ namespace Common.Serialization.Formatter
                         {
                             // Without contained types, the document's own namespace becomes the
                             // default namespace, and the attribute overrides are not applied.
-                            obj = new System.Xml.Serialization.XmlSerializer(elementType, elementULI);
+                            obj = new System.Xml.Serialization.XmlSerializer(elementType, elementURI);
                         }
                         mDeSerializerMap[elementName] = obj;
-                        mDeserializer = obj as System.Xml.Serialization.XmlSerializer;
+                        deserializer = obj as System.Xml.Serialization.XmlSerializer;
                     }
                 }
                 else
                 {
-                    mDeserializer = obj as System.Xml.Serialization.XmlSerializer;
+                    deserializer = obj as System.Xml.Serialization.XmlSerializer;
                 }
             }
 
-            return mDeserializer;
+            return deserializer;
         }
 
         private void EnsureConstructed()

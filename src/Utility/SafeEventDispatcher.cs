@@ -73,17 +73,17 @@ namespace Common.Utility
                 | BindingFlags.InvokeMethod);
             foreach (MemberInfo mi in pms)
             {
-                MethodInfo mInfo = (MethodInfo)mi;
+                MethodInfo methodInfo = (MethodInfo)mi;
                 // Only overloads with the same parameter count as Invoke qualify, so delegates
                 // with more than five parameters find no match and dispatchMethod stays null.
-                if (mInfo.Name.Equals("Dispatch") && mInfo.GetParameters().Length == paramTypes.Length)
+                if (methodInfo.Name.Equals("Dispatch") && methodInfo.GetParameters().Length == paramTypes.Length)
                 {
-                    if (mInfo.IsGenericMethod)
+                    if (methodInfo.IsGenericMethod)
                     {
                         //Get the generic method by definition using its generic arguments as signature
                         dispatchMethod = typeof(SafeEventDispatcher<T>).GetMethod("Dispatch",
                             BindingFlags.Instance | BindingFlags.Public | BindingFlags.NonPublic, null,
-                            mInfo.GetGenericArguments(), null);
+                            methodInfo.GetGenericArguments(), null);
                         //Then close the generic method to cater to our syntactic specialisation
                         dispatchMethod = dispatchMethod.MakeGenericMethod(paramTypes);
                         break;

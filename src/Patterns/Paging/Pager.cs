@@ -70,8 +70,8 @@ namespace Common.Patterns.Paging
 
     public class Pager<TItem, TToken> : AbstractPager<TItem, TToken>, IEnumerable<IEnumerable<TItem>>
     {
-        public Pager(int pPageSize, TToken pInitialToken, PageFunc<TItem, TToken> pPageFunc, CountFunc<TToken> mCountFunc)
-            : base(pPageSize, pInitialToken, pPageFunc, mCountFunc)
+        public Pager(int pPageSize, TToken pInitialToken, PageFunc<TItem, TToken> pPageFunc, CountFunc<TToken> pCountFunc)
+            : base(pPageSize, pInitialToken, pPageFunc, pCountFunc)
         {
         }
 

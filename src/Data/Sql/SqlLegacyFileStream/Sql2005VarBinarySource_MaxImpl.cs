@@ -239,12 +239,12 @@ namespace Common.Data.Sql.SqlLegacyFileStream
 
       using (var cmd = mConnection.CreateCommand())
       {
-        var pParam = cmd.Parameters.Add("@p_Length", SqlDbType.BigInt);
-        pParam.Direction = ParameterDirection.Output;
+        var lengthParam = cmd.Parameters.Add("@p_Length", SqlDbType.BigInt);
+        lengthParam.Direction = ParameterDirection.Output;
         cmd.CommandText = string.Format("select @p_Length = cast(datalength({0}) as bigint) from {1} where {2} = @p_Key", QuoteName(DataColumn), QuoteName(Table), QuoteName(KeyColumn));
         cmd.Parameters.AddWithValue("@p_Key", Key);
         cmd.ExecuteNonQuery();
-        return pParam.Value == DBNull.Value ? 0 : (long)pParam.Value;
+        return lengthParam.Value == DBNull.Value ? 0 : (long)lengthParam.Value;
       }
     }
 
@@ -254,7 +254,7 @@ namespace Common.Data.Sql.SqlLegacyFileStream
     /// </summary>
     public int Read(byte[] buffer, int offset, int count, long pPosition)
     {
-      byte[] data = ReadStreamBuffer(pPosition, (int)count);
+      byte[] data = ReadStreamBuffer(pPosition, count);
       if (data == null) { return 0; }
       Buffer.BlockCopy(data, 0, buffer, offset, data.Length);
 
@@ -285,14 +285,13 @@ where {2} = @p_Key";
     }
 
     /// <summary>
-    /// count may exceed int range only in theory; the slice actually sent is count bytes starting
-    /// at offset.
+    /// The slice actually sent is count bytes starting at offset.
     /// </summary>
     public void Write(byte[] buffer, int offset, int count, long pStreamPosition)
     {
-      byte[] bufferX = GetWriteBuffer(buffer, count, offset);
+      byte[] writeBuffer = GetWriteBuffer(buffer, count, offset);
 
-      WriteStreamBuffer(bufferX, pStreamPosition, count);
+      WriteStreamBuffer(writeBuffer, pStreamPosition, count);
     }
 
     /// <summary>
