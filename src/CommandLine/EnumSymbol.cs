@@ -3,7 +3,7 @@ using System;
 namespace Common.CommandLine
 {
 	/// <summary>
-	/// Switch Value that takes an Enum, requiring one of a set of defined Enum Symbols.
+	/// One of the defined Enum Symbols of a SwitchEnum: the symbol text, its value and a description.
 	/// 
 	/// </summary>
 	/// <typeparam name="T"></typeparam>

@@ -14,7 +14,7 @@ namespace Common.CommandLine
 		/// Constructs a Switch
 		/// </summary>
 		/// <param name="pName">Name of the switch (e.g. the text that must follow the switch identifier)</param>
-		/// <param name="pUsage">Required, Optional or DefaultIfPresent</param>
+		/// <param name="pUsage">Required or Optional</param>
 		/// <param name="pDefaultValue">The Default Value to use if no value is given</param>
 		/// <param name="pDescription">The Description of the Switch</param>
 		/// <param name="pAliases">A list of other strings that are equivalent to the name. 
@@ -42,7 +42,7 @@ namespace Common.CommandLine
 		}
 
 		/// <summary>
-		/// Optional,Required or DefaultUnlesPresent
+		/// Optional or Required
 		/// </summary>
 		public SwitchUsage Usage
 		{

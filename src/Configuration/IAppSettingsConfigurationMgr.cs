@@ -16,8 +16,7 @@ namespace Common.Configuration
     string Get(string pItemName);
     bool GetBool(string pItemName);
     /// <summary>
-    /// The overloads with a default value let callers supply a value for a missing or empty
-    /// setting.
+    /// The overloads with a default value let callers supply a value for a missing setting.
     /// </summary>
     bool GetBool(string pItemName, bool pDefaultValue);
     int GetInt(string pItemName);

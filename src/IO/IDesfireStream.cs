@@ -15,11 +15,11 @@ namespace Common.IO
     void WriteDesfireFile(byte[] pData, int pDesfireAppNo, int pDesfireFileNo); 
     IDesfireAID ReadDesfireApplication(int pDesfireAppNo); 
     /// <summary>
-    /// Grants or withdraws write rights for the listed application numbers.
+    /// Grants or withdraws write rights for the listed application indices.
     /// </summary>
     void WritePermission(int [] pDesfireAIDs, bool pWrite);
     /// <summary>
-    /// Returns the application numbers that currently have write permission.
+    /// Returns the indices of the applications that currently have write permission.
     /// </summary>
     int [] GetPermission();
     /// <summary>
