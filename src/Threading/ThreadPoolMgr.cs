@@ -142,18 +142,8 @@ namespace Common.Threading
 				// throws.
 				if (!ExecutionContext.IsFlowSuppressed())
 				{
-					OperationScopeGuard.ScopeExitAction lFlowControl = null;
-					{
-						AsyncFlowControl lFlow = ExecutionContext.SuppressFlow();
-						if (lFlowControl == null)
-						{
-							lFlowControl = delegate()
-							               	{
-							               		lFlow.Undo();
-							               	};
-						}
-					}
-					using (new OperationScopeGuard(lFlowControl))
+					AsyncFlowControl lFlow = ExecutionContext.SuppressFlow();
+					using (new OperationScopeGuard(delegate() { lFlow.Undo(); }))
 					{
 						mThread.Start();
 					}
@@ -191,7 +181,6 @@ namespace Common.Threading
 					bool lProcessingLoop;
 					WaitCallbackData lUserWorkItem;
 					ThreadPriority lSaveCurrentThreadPriority;
-					bool lLocked;
 
 					// All tasks processed on ThreadPool threads will be running under the service account
 					using (new ThreadPrincipalGuard(DefaultFullAuthorityPrincipalContext.GetInstance()))
@@ -224,20 +213,11 @@ namespace Common.Threading
 								mMgr.mNeedWorkThread.WaitOne();
 								lFirstTry = false;
 
-								lLocked = false;
-								try
+								lock (mMgr.mTaskQueue)
 								{
-									Monitor.Enter(mMgr.mTaskQueue, ref lLocked);
 									if (mMgr.mTaskQueue.Count > 0)
 									{
 										lUserWorkItem = mMgr.mTaskQueue.Dequeue() as WaitCallbackData;
-									}
-								}
-								finally
-								{
-									if (lLocked)
-									{
-										Monitor.Exit(mMgr.mTaskQueue);
 									}
 								}
 
@@ -574,19 +554,9 @@ namespace Common.Threading
 
 			if (pCancelQueuedTasks)
 			{
-				Queue lQueue = null;
-				bool lLocked = false;
-				try
+				lock (mTaskQueue)
 				{
-					Monitor.Enter(lQueue = mTaskQueue, ref lLocked);
 					mTaskQueue.Clear();
-				}
-				finally
-				{
-					if (lLocked)
-					{
-						Monitor.Exit(lQueue);
-					}
 				}
 			}
 
@@ -671,21 +641,10 @@ namespace Common.Threading
 			}
 			int lBacklogTotal;
 
-			bool lLocked = false;
-			Queue lQueue = null;
-
-			try
+			lock (mTaskQueue)
 			{
-				Monitor.Enter(lQueue = mTaskQueue, ref lLocked);
 				mTaskQueue.Enqueue(new WaitCallbackData(pCallback, pState, pPriority, pSetPriority));
 				lBacklogTotal = mTaskQueue.Count;
-			}
-			finally
-			{
-				if (lLocked)
-				{
-					Monitor.Exit(lQueue);
-				}
 			}
 
 			// release a semaphore token allowing the first thread that grabs it the chance to run the callback
@@ -704,21 +663,10 @@ namespace Common.Threading
 			}
 			int lBacklogTotal;
 
-			bool lLocked = false;
-			Queue lQueue = null;
-
-			try
+			lock (mTaskQueue)
 			{
-				Monitor.Enter(lQueue = this.mTaskQueue, ref lLocked);
 				mTaskQueue.Enqueue(new WaitCallbackData(pCallback, pState, pPriority, pSetPriority));
 				lBacklogTotal = mTaskQueue.Count;
-			}
-			finally
-			{
-				if (lLocked)
-				{
-					Monitor.Exit(lQueue);
-				}
 			}
 
 			// release a semaphore token allowing the first thread that grabs it the chance to run the callback

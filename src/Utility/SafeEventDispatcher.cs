@@ -32,17 +32,14 @@ namespace Common.Utility
             // the inner test stops a second build.
             if (sWrapperDel == null && pEventDelegate != null)
             {
-                bool lockTaken = false;
-                try
+                lock (sWrapperDelLock)
                 {
-                    System.Threading.Monitor.Enter(sWrapperDelLock, ref lockTaken);
                     if (sWrapperDel == null)
                     {
                         System.Threading.Interlocked.Exchange(ref sWrapperDel,
                             GenerateWrapperDelegate(pEventDelegate));
                     }
                 }
-                finally { if (lockTaken) System.Threading.Monitor.Exit(sWrapperDelLock); }
             }
         }
 
