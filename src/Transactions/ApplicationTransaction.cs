@@ -760,12 +760,10 @@ namespace Common.Transactions
 								() =>
 								{
 									lState.CurrentDelegateCategoryId = lDel.mId;
-									return ;
 								},
 								() =>
 								{
 									lState.CurrentDelegateCategoryId = lPrevDelegateCategoryId;
-									return ;
 								}))
 					{ 
 						// Just incase a pending delegate required a security context.
@@ -823,12 +821,10 @@ namespace Common.Transactions
 								() =>
 								{
 									lState.CurrentDelegateCategoryId = lDel.mId;
-									return ;
 								},
 								() =>
 								{
 									lState.CurrentDelegateCategoryId = lPrevDelegateCategoryId;
-									return ;
 								}))
 					{ lDel.mDel(lState); }
 					lActionsCommitted++;
