@@ -367,20 +367,20 @@ namespace Common.Transactions
 
 		public class IndependentApplicationTransaction
 		{
-			private ApplicationTransactionSnapshotCol mTxState;
+			private ApplicationTransactionSnapshotCol mTxSnapshot;
 
 			internal IndependentApplicationTransaction()
 			{
 				ApplicationTransaction aCurrent = ApplicationTransaction.Current;
 				// This needs an active scope: Current is null outside one, and this call would
 				// then throw.
-				mTxState = new ApplicationTransactionSnapshotCol(aCurrent.GetCol());
+				mTxSnapshot = new ApplicationTransactionSnapshotCol(aCurrent.GetCol());
 
 			}
 
 			internal virtual void OverrideThreadStatic()
 			{
-				ApplicationTransaction.GetInstance().OverrideCol(mTxState);
+				ApplicationTransaction.GetInstance().OverrideCol(mTxSnapshot);
 			}
 		}
 
